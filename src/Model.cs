@@ -22,3 +22,12 @@ internal sealed record Word(int Start, int End, Box Box);
 internal sealed record Line(string Text, List<Word> Words);
 
 internal sealed class Failure(string message) : Exception(message);
+
+/// <summary>What was read: "image" or "pdf", the format's type name, and one page per frame or page.</summary>
+internal sealed record Reading(string Kind, string Format, List<Page> Pages);
+
+/// <summary>A frame or page of W × H, its lines, and how they were found: "ocr", "text" or "text+ocr".</summary>
+internal sealed record Page(double W, double H, List<Line> Lines, string Via);
+
+/// <summary>A redacted file, its format and media type, and the frames or pages painted over.</summary>
+internal sealed record Redacted(byte[] Bytes, string Format, string MediaType, List<int> Changed);

@@ -128,7 +128,7 @@ internal static class Pdf
             var scale = rendered.Width / w;
             foreach (var box in these) rendered.Cover(new Box(box.X * scale, box.Y * scale, box.W * scale, box.H * scale));
             output.AddPicture(w, h, rendered.Width, rendered.Height,
-                await Images.Encode(BitmapEncoder.JpegEncoderId, rendered, 0.85, false));
+                await Images.Encode(BitmapEncoder.JpegEncoderId, [rendered], 0.85, false));
             // Indices are zero-based page numbers.
             rasterized.Add(i);
         }

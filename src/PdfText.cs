@@ -38,7 +38,7 @@ internal sealed class PdfText : IDisposable
 
     /// <summary>The page at <paramref name="index"/>, or null when its size differs from the given
     /// one by more than a point, its <c>/UserUnit</c> is not 1, or it cannot be read.</summary>
-    internal Page Page(int index, double w, double h)
+    internal UglyToad.PdfPig.Content.Page Page(int index, double w, double h)
     {
         try
         {
@@ -54,7 +54,7 @@ internal sealed class PdfText : IDisposable
     }
 
     /// <summary>Null only when the page's objects could not be read.</summary>
-    internal (List<Line> Lines, bool HasText, bool BlendsShapes)? Read(Page page)
+    internal (List<Line> Lines, bool HasText, bool BlendsShapes)? Read(UglyToad.PdfPig.Content.Page page)
     {
         try
         {
@@ -84,7 +84,7 @@ internal sealed class PdfText : IDisposable
 
     /// <summary>One Line per run of words that reads as one row of the text, with where each
     /// word's glyphs sit.</summary>
-    private static List<Line> Lines(Page page)
+    private static List<Line> Lines(UglyToad.PdfPig.Content.Page page)
     {
         // One entry per shown word: the angle of its direction, where the first letter's origin
         // lies along and across that direction, its size, and the box its glyphs fill.
@@ -169,7 +169,7 @@ internal sealed class PdfText : IDisposable
     }
 
     /// <summary>The bounds of PDF page-space points, flipped to a top-left origin.</summary>
-    private static Box Shown(Page page, IEnumerable<PdfPoint> points)
+    private static Box Shown(UglyToad.PdfPig.Content.Page page, IEnumerable<PdfPoint> points)
     {
         var (minX, minY, maxX, maxY) = (double.MaxValue, double.MaxValue, double.MinValue, double.MinValue);
         foreach (var p in points)
