@@ -1,4 +1,8 @@
 // Stand-in for the Windows Runtime off Windows: Windows.Media.Ocr, the members that src/ calls.
+// Debian's tesseract reads the bitmap, given as a PNM on stdin, and its TSV gives lines, words
+// and boxes.
+using System.Text;
+using Northwind.Redact.Stubs;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
 
@@ -12,9 +16,32 @@ internal sealed record OcrResult(double? TextAngle, IReadOnlyList<OcrLine> Lines
 
 internal sealed class OcrEngine
 {
+    // As Windows documents it.
     public static uint MaxImageDimension => 2600;
 
-    public static OcrEngine TryCreateFromUserProfileLanguages() => throw new NotSupportedException("text recognition");
+    // Null where tesseract can't be started, as Windows gives null where it has no recognizer.
+    public static OcrEngine TryCreateFromUserProfileLanguages()
+    {
+        try { return Tool.Run("tesseract", [], "--version").GetAwaiter().GetResult().Code == 0 ? new OcrEngine() : null; }
+        catch (Exception) { return null; }
+    }
 
-    public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => throw new NotSupportedException("text recognition");
+    public async Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap)
+    {
+        var (w, h, bgra) = (bitmap.PixelWidth, bitmap.PixelHeight, bitmap.Pixels);
+        var pnm = new List<byte>(Encoding.ASCII.GetBytes($"P6\n{w} {h}\n255\n"));
+        for (var i = 0; i < w * h * 4; i += 4) pnm.AddRange([bgra[i + 2], bgra[i + 1], bgra[i]]);
+        var (code, output, error) = await Tool.Run("tesseract", [.. pnm], "stdin", "stdout", "tsv");
+        if (code != 0) throw new InvalidOperationException(error);
+        // Columns: level, page, block, paragraph, line, word, left, top, width, height, confidence,
+        // text; level 5 is a word, and block, paragraph and line together name its line.
+        var lines = Encoding.UTF8.GetString(output).Split('\n').Skip(1)
+            .Select(row => row.TrimEnd('\r').Split('\t'))
+            .Where(c => c.Length == 12 && c[0] == "5")
+            .GroupBy(c => (c[2], c[3], c[4]))
+            .Select(line => new OcrLine(line.Select(c => new OcrWord(c[11],
+                new Rect(int.Parse(c[6]), int.Parse(c[7]), int.Parse(c[8]), int.Parse(c[9])))).ToList()))
+            .ToList();
+        return new OcrResult(null, lines);
+    }
 }
