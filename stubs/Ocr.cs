@@ -29,9 +29,12 @@ internal sealed class OcrEngine
     public async Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap)
     {
         var (w, h, bgra) = (bitmap.PixelWidth, bitmap.PixelHeight, bitmap.Pixels);
-        var pnm = new List<byte>(Encoding.ASCII.GetBytes($"P6\n{w} {h}\n255\n"));
-        for (var i = 0; i < w * h * 4; i += 4) pnm.AddRange([bgra[i + 2], bgra[i + 1], bgra[i]]);
-        var (code, output, error) = await Tool.Run("tesseract", [.. pnm], "stdin", "stdout", "tsv");
+        var header = Encoding.ASCII.GetBytes($"P6\n{w} {h}\n255\n");
+        var pnm = new byte[header.Length + w * h * 3];
+        header.CopyTo(pnm, 0);
+        for (int i = 0, o = header.Length; i < w * h * 4; i += 4, o += 3)
+            (pnm[o], pnm[o + 1], pnm[o + 2]) = (bgra[i + 2], bgra[i + 1], bgra[i]);
+        var (code, output, error) = await Tool.Run("tesseract", pnm, "stdin", "stdout", "tsv");
         if (code != 0) throw new InvalidOperationException(error);
         // Columns: level, page, block, paragraph, line, word, left, top, width, height, confidence,
         // text; level 5 is a word, and block, paragraph and line together name its line.
