@@ -105,6 +105,9 @@ static class Documents
                     {
                         // An empty w:t has no end tag, so it must not set inText.
                         case "t": inText = !xml.IsEmptyElement; break;
+                        // w:tabs holds tab-stop definitions, also named w:tab, that are no
+                        // text; Skip leaves the reader on the next node already.
+                        case "tabs": xml.Skip(); continue;
                         case "tab": Add(text, "\t"); break;
                         case "br" or "cr": Add(text, "\n"); break;
                         case "noBreakHyphen": Add(text, "-"); break;
@@ -151,6 +154,7 @@ static class Documents
         // that will have an end tag.
         var inBody = 0;
         var depth = 0;
+        var inPara = 0;   // paragraphs and headings open around the reader
         while (xml.Read())
         {
             switch (xml.NodeType)
@@ -172,6 +176,7 @@ static class Documents
                                 Add(text, new string(' ', Math.Clamp(count, 1, 1000)));
                                 break;
                             case "p" or "h" when xml.IsEmptyElement: Add(text, "\n"); break;
+                            case "p" or "h": inPara++; break;
                             // Tracked changes and annotations are not the
                             // document's text: skip the whole subtree.
                             case "tracked-changes" or "annotation" when !xml.IsEmptyElement:
@@ -188,17 +193,23 @@ static class Documents
                     break;
 
                 case XmlNodeType.EndElement:
-                    if (inBody != 0 && xml.LocalName is "p" or "h") Add(text, "\n");
+                    if (inBody != 0 && xml.LocalName is "p" or "h") { Add(text, "\n"); inPara--; }
                     // Compared before decrementing, since inBody holds the body's own depth.
                     if (depth == inBody) inBody = 0;
                     depth--;
                     break;
 
-                // Plain Whitespace nodes, such as indentation between elements, are left out. Runs
-                // of spaces arrive as text:s instead.
+                // Plain Whitespace nodes outside a paragraph, such as indentation between
+                // elements, are left out. Runs of spaces arrive as text:s instead.
                 case XmlNodeType.Text or XmlNodeType.CDATA or XmlNodeType.SignificantWhitespace
                     when inBody != 0:
                     Add(text, xml.Value);
+                    break;
+
+                // Inside a paragraph, whitespace between elements (a space between two spans)
+                // is one space.
+                case XmlNodeType.Whitespace when inPara > 0:
+                    Add(text, " ");
                     break;
             }
         }
