@@ -85,10 +85,10 @@ internal static class Pdf
             var (w, h) = Shown(page);
             // layer is null when there is no text reader or the page has no usable layer.
             var layer = text?.Page((int)i, w, h);
-            (List<Line>, bool, bool)? found = layer == null ? null : text!.Read(layer);
-            var lines = found?.Item1 ?? new List<Line>();
-            var hasText = found?.Item2 ?? false;
-            var pictures = found?.Item3 ?? false;
+            var found = layer == null ? null : text!.Read(layer);
+            var lines = found?.Lines ?? new List<Line>();
+            var hasText = found?.HasText ?? false;
+            var pictures = found?.HasPictures ?? false;
             // a page without text, or one holding pictures, is also read from its render
             if (!hasText || pictures)
             {

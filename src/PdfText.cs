@@ -54,7 +54,7 @@ internal sealed class PdfText : IDisposable
     }
 
     /// <summary>Null only when the page's objects could not be read.</summary>
-    internal (List<Line> Lines, bool HasText, bool BlendsShapes)? Read(UglyToad.PdfPig.Content.Page page)
+    internal (List<Line> Lines, bool HasText, bool HasPictures)? Read(UglyToad.PdfPig.Content.Page page)
     {
         try
         {
@@ -76,7 +76,7 @@ internal sealed class PdfText : IDisposable
                         if (words.Count > 0) lines.Add(new(sub, words));
                     }
             }
-            // BlendsShapes is true whenever the page has any image.
+            // HasPictures is true whenever the page has any image.
             return (lines, hasText, page.NumberOfImages > 0);
         }
         catch (Exception) { return null; }
