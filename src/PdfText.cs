@@ -116,21 +116,21 @@ internal sealed class PdfText : IDisposable
             if (!(size > 0)) size = Math.Max(1, word.BoundingBox.Height);
             // The direction's normal, and points an ascent above and a descent below both ends of
             // the baseline. Letters whose boxes are more than three times the size add nothing.
-            var (near, far) = (-dy, dx);
-            var (nearAlong, farAlong) = (first.StartBaseLine, last.EndBaseLine);
+            var (nx, ny) = (-dy, dx);
+            var (baseStart, baseEnd) = (first.StartBaseLine, last.EndBaseLine);
             // The normal (-dy, dx) points up for left-to-right text. With size 10, the points lie
             // 8.5 above and 2.5 below each end of the baseline.
-            var glyphBoxes = new List<PdfPoint> { new(nearAlong.X + near * size * 0.85, nearAlong.Y + far * size * 0.85), new(nearAlong.X - near * size * 0.25, nearAlong.Y - far * size * 0.25), new(farAlong.X + near * size * 0.85, farAlong.Y + far * size * 0.85), new(farAlong.X - near * size * 0.25, farAlong.Y - far * size * 0.25) };
+            var corners = new List<PdfPoint> { new(baseStart.X + nx * size * 0.85, baseStart.Y + ny * size * 0.85), new(baseStart.X - nx * size * 0.25, baseStart.Y - ny * size * 0.25), new(baseEnd.X + nx * size * 0.85, baseEnd.Y + ny * size * 0.85), new(baseEnd.X - nx * size * 0.25, baseEnd.Y - ny * size * 0.25) };
             foreach (var letter in word.Letters)
             {
                 var b = letter.BoundingBox;
                 if (b.Width > size * 3 || b.Height > size * 3) continue;
-                glyphBoxes.AddRange([b.BottomLeft, b.BottomRight, b.TopLeft, b.TopRight]);
+                corners.AddRange([b.BottomLeft, b.BottomRight, b.TopLeft, b.TopRight]);
             }
             // Math.Round sends halves to even, so 2.5 degrees gives 0 and 7.5 gives 10.
             var angle = Math.Round(Math.Atan2(dy, dx) * 180 / Math.PI / 5) * 5;  // snapped to 5 degrees
             // Along and across the inclined baseline of the word's own direction.
-            words.Add((angle, nearAlong.X * dx + nearAlong.Y * dy, nearAlong.X * near + nearAlong.Y * far, size, word.Text, Shown(page, glyphBoxes)));
+            words.Add((angle, baseStart.X * dx + baseStart.Y * dy, baseStart.X * nx + baseStart.Y * ny, size, word.Text, Shown(page, corners)));
         }
         var lines = new List<Line>();
         // Rows never mix snapped angles. A tilt of 2.6 degrees and one of 2.4 degrees fall into
