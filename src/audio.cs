@@ -99,7 +99,7 @@ static class Audio
             throw new Failure("Windows did not write the audio as a WAV");
 
         var chunk = new byte[8];
-        var justified = false;
+        var matches = false;
         while (source.Read(chunk) == 8)
         {
             var id = Encoding.ASCII.GetString(chunk, 0, 4);
@@ -119,12 +119,12 @@ static class Audio
                 var bits = BinaryPrimitives.ReadUInt16LittleEndian(fmt.AsSpan(14));
                 // Only the last fmt chunk before data counts. A data chunk seen first ends the
                 // search as a failure.
-                justified = format == 1 && channels == 1 && rate == Rate && bits == 16;
+                matches = format == 1 && channels == 1 && rate == Rate && bits == 16;
                 source.Seek(size - fmt.Length + (size & 1), SeekOrigin.Current);
             }
             else if (id == "data")
             {
-                if (!justified) break;
+                if (!matches) break;
 
                 var remaining = source.Length - source.Position;
                 // A size of zero, or one past the end of the file, is not trusted, and the rest of
