@@ -52,7 +52,7 @@ internal static class Images
         catch (Exception) { throw new Failure(NoReader(data) ?? "not an image Windows can read"); }
         var frames = decoder.FrameCount;
         if (frames == 0) throw new Failure("not an image Windows can read");
-        if (frames > 100) throw new Failure($"the image has {frames} frames, more than {100}");
+        if (frames > 100) throw new Failure($"the image has {frames} frames, more than 100");
         if (frames > 1 && decoder.DecoderInformation.CodecId == BitmapDecoder.GifDecoderId)
             throw new Failure("a GIF of several frames cannot be read on Windows");
         return decoder;

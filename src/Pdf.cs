@@ -110,7 +110,7 @@ internal static class Pdf
         using var text = PdfText.Open(data, doc.PageCount);
         var output = new PdfOut();
         var rasterized = new List<int>();
-        for (var i = 0; i < (int)doc.PageCount; i++)
+        for (var i = 0; i < doc.PageCount; i++)
         {
             using var page = doc.GetPage((uint)i);
             var (w, h) = Shown(page);
